@@ -21,7 +21,7 @@ namespace ValteZo
 {
     public class ArcNorrovexLibrary
     {
-        public static string LoadSettings(string key, string default_return)
+        public static string LoadSettings(string key, string default_return = "")
         {
             string projectPath = ArcGIS.Desktop.Core.Project.Current.URI;
             string cfgPath = projectPath.Substring(0, projectPath.Length - 5) + "_config.txt";
