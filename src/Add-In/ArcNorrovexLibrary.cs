@@ -839,9 +839,9 @@ namespace ValteZo
         {
             string tp = ToolboxPath();
 
-            var check = Path.Combine(tp, "toolboxes\\ToolData\\LayerFiles\\Check");
-            var inputs = Path.Combine(tp, "toolboxes\\ToolData\\LayerFiles\\Inputs");
-            var ts = Path.Combine(tp, "toolboxes\\ToolData\\LayerFiles\\TS_Res");
+            var check = Path.Combine(tp, "toolboxes", "ToolData", "LayerFiles", "Check");
+            var inputs = Path.Combine(tp, "toolboxes", "ToolData", "LayerFiles", "Inputs");
+            var ts = Path.Combine(tp, "toolboxes", "ToolData", "LayerFiles", "TS_Res");
 
             List<string> foldersList = new List<string>
             {
@@ -999,7 +999,7 @@ namespace ValteZo
 
         private static string GetLabelFile(FeatureLayer layer)
         {
-            string import = Path.Combine(ToolboxPath(), "toolboxes\\ToolData\\LabelFiles");
+            string import = Path.Combine(ToolboxPath(), "toolboxes", "ToolData", "LabelFiles");
             string[] labelFiles = Directory.GetFiles(import, "*.txt");
 
             foreach (string lbl in labelFiles)
@@ -1050,7 +1050,7 @@ namespace ValteZo
 
         private static string GetDefaultLabel()
         {
-            var deafultLbl = Path.Combine(ToolboxPath(), "toolboxes\\ToolData\\LabelFiles\\deafult.txt");;
+            var deafultLbl = Path.Combine(ToolboxPath(), "toolboxes", "ToolData", "LabelFiles", "deafult.txt");;
             if (File.Exists(deafultLbl))
             {
                 return deafultLbl;
@@ -1060,7 +1060,7 @@ namespace ValteZo
 
         private static string GetOverrideLabel()
         {
-            var overrideLbl = Path.Combine(ToolboxPath(), "toolboxes\\ToolData\\LabelFiles\\override.txt");
+            var overrideLbl = Path.Combine(ToolboxPath(), "toolboxes", "ToolData", "LabelFiles", "override.txt");
             if (File.Exists(overrideLbl))
             {
                 return overrideLbl;
