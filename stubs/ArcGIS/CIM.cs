@@ -110,7 +110,6 @@ namespace ArcGIS.Core.CIM
 
     public class CIMFeatureLayer : CIMObject
     {
-        public string Name { get; set; }
         public CIMRenderer Renderer { get; set; }
         public CIMLabelClass[] LabelClasses { get; set; }
     }

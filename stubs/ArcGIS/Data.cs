@@ -112,7 +112,7 @@ namespace ArcGIS.Core.Data
         public void Dispose() => rows.Dispose();
     }
 
-    public class Table : IDisposable
+    public class Table
     {
         private readonly string name;
         private readonly Datastore datastore;
@@ -136,8 +136,6 @@ namespace ArcGIS.Core.Data
             var ids = queryFilter?.ObjectIDs;
             return new RowCursor(rows.Where(r => ids == null || ids.Count == 0 || ids.Contains(r.GetObjectID())));
         }
-
-        public void Dispose() { }
     }
 
     public class FeatureClass : Table

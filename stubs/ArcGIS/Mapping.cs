@@ -61,7 +61,6 @@ namespace ArcGIS.Desktop.Mapping
             var textSymbol = SymbolFactory.Instance.ConstructTextSymbol(ColorFactory.Instance.BlackRGB, 10, "Tahoma", "Regular");
             definition = new CIMFeatureLayer
             {
-                Name = name,
                 Renderer = new CIMSimpleRenderer(),
                 LabelClasses = new[] { new CIMLabelClass { TextSymbol = new CIMSymbolReference { Symbol = textSymbol } } },
             };
