@@ -981,11 +981,8 @@ namespace ValteZo
                     {
                         while (rowCursor.MoveNext())
                         {
-                            using (Row row = rowCursor.Current)
-                            {
-                                Feature feature = row as Feature;
-                                selectedFeatures.Add(feature);
-                            }
+                            Feature feature = rowCursor.Current as Feature;
+                            selectedFeatures.Add(feature);
                         }
                     }
                     return selectedFeatures;
