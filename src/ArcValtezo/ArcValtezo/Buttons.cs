@@ -194,10 +194,10 @@ namespace ValteZo
     {
         protected override void OnClick()
         {
-            string norrovexFolder = ArcNorrovexLibrary.LoadSettings("NORROVEX Exe");
+            string norrovexExe = ArcNorrovexLibrary.LoadSettings("NORROVEX Exe");
             string tlfFile = string.Empty;
 
-            IReadOnlyList<string> runNorrovexParams = Geoprocessing.MakeValueArray(tlfFile, norrovexFolder);
+            IReadOnlyList<string> runNorrovexParams = Geoprocessing.MakeValueArray(tlfFile, norrovexExe);
             Geoprocessing.OpenToolDialog("arcNORROVEX.runNorrovex", runNorrovexParams);
         }
     }
@@ -455,8 +455,8 @@ namespace ValteZo
                 string[] bits = line.Split(delim, StringSplitOptions.RemoveEmptyEntries);
                 if (bits.Count() > 0)
                 {
-                    Regex isNumNodes = new Regex(@"Number 1D Channels", RegexOptions.IgnoreCase);
-                    if (isNumNodes.IsMatch(bits[0]))
+                    Regex isNumChannels = new Regex(@"Number 1D Channels", RegexOptions.IgnoreCase);
+                    if (isNumChannels.IsMatch(bits[0]))
                     {
                         try
                         {
@@ -470,8 +470,8 @@ namespace ValteZo
                             continue; //protect value error
                         }
                     }
-                    Regex isNumPtsAttrib = new Regex(@"Number Reporting Location Lines", RegexOptions.IgnoreCase);
-                    if (isNumPtsAttrib.IsMatch(bits[0]))
+                    Regex isNumLinesAttrib = new Regex(@"Number Reporting Location Lines", RegexOptions.IgnoreCase);
+                    if (isNumLinesAttrib.IsMatch(bits[0]))
                     {
                         try
                         {
@@ -541,7 +541,7 @@ namespace ValteZo
                     if (pattern.IsMatch(bits[0]))
                     {
                         string relPath = bits[1].Trim();
-                        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(tpcFile), relPath)); ;
+                        return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(tpcFile), relPath));
                     }
                 }
             }
