@@ -87,13 +87,13 @@ namespace ValteZo
 
             if (split1.Length >= 2)
             {
-                Regex yes = new Regex("!");
+                Regex comment = new Regex("!");
 
-                if (!yes.IsMatch(split1[0]))
+                if (!comment.IsMatch(split1[0]))
                 {
                     command = split1[0].Trim();
                 }
-                if (!yes.IsMatch(split1[1]))
+                if (!comment.IsMatch(split1[1]))
                 {
                     attribute = split1[1].Trim();
                 }
@@ -110,9 +110,9 @@ namespace ValteZo
 
             else if (split1.Length == 1)
             {
-                Regex yes = new Regex("!");
+                Regex comment = new Regex("!");
 
-                if (!yes.IsMatch(split1[0]))
+                if (!comment.IsMatch(split1[0]))
                 {
                     command = split1[0].Trim();
                 }
@@ -191,14 +191,14 @@ namespace ValteZo
                     var name = theLayer.Name;
                     var connStr = ((Table)theLayer.GetTable()).GetDatastore().GetConnectionString().Split('=')[1];
                     
-                    Regex yes = new Regex(@"\.gpkg;", RegexOptions.IgnoreCase);
+                    Regex re = new Regex(@"\.gpkg;", RegexOptions.IgnoreCase);
 
-                    if (yes.IsMatch(connStr))
+                    if (re.IsMatch(connStr))
                     {
-                        yes = new Regex(@"^main\.", RegexOptions.IgnoreCase);
-                        if (yes.IsMatch(name))
+                        re = new Regex(@"^main\.", RegexOptions.IgnoreCase);
+                        if (re.IsMatch(name))
                         {
-                            name = yes.Split(name)[1];
+                            name = re.Split(name)[1];
                         }
                         name = name.Trim('\"', '\\');
 
@@ -233,9 +233,9 @@ namespace ValteZo
             {
                 try
                 {
-                    string workplace = Path.GetDirectoryName(filePath);
+                    string workspace = Path.GetDirectoryName(filePath);
                     string shapefile = Path.GetFileName(filePath);
-                    RowCursor rc = SearchingATable(new FileSystemDatastore(new FileSystemConnectionPath(new Uri(workplace), FileSystemDatastoreType.Shapefile)).OpenDataset<FeatureClass>(shapefile), objectIDs);
+                    RowCursor rc = SearchingATable(new FileSystemDatastore(new FileSystemConnectionPath(new Uri(workspace), FileSystemDatastoreType.Shapefile)).OpenDataset<FeatureClass>(shapefile), objectIDs);
 
                     List<List<string>> attrDB = new List<List<string>>();
 
@@ -243,11 +243,11 @@ namespace ValteZo
                     {
                         List<string> entryList = new List<string>();
 
-                        using (Feature features = (Feature)rc.Current)
+                        using (Feature feature = (Feature)rc.Current)
                         {
                             foreach (var field in fieldNames)
                             {
-                                entryList.Add(Convert.ToString(features[field]));
+                                entryList.Add(Convert.ToString(feature[field]));
                             }
                             attrDB.Add(entryList);
                         }       
@@ -996,8 +996,8 @@ namespace ValteZo
 
         private static string GetLabelFile(FeatureLayer layer)
         {
-            string import = Path.Combine(ToolboxPath(), "toolboxes", "ToolData", "LabelFiles");
-            string[] labelFiles = Directory.GetFiles(import, "*.txt");
+            string labelFolder = Path.Combine(ToolboxPath(), "toolboxes", "ToolData", "LabelFiles");
+            string[] labelFiles = Directory.GetFiles(labelFolder, "*.txt");
 
             foreach (string lbl in labelFiles)
             {
@@ -1047,10 +1047,10 @@ namespace ValteZo
 
         private static string GetDefaultLabel()
         {
-            var deafultLbl = Path.Combine(ToolboxPath(), "toolboxes", "ToolData", "LabelFiles", "deafult.txt");;
-            if (File.Exists(deafultLbl))
+            var defaultLbl = Path.Combine(ToolboxPath(), "toolboxes", "ToolData", "LabelFiles", "deafult.txt");
+            if (File.Exists(defaultLbl))
             {
-                return deafultLbl;
+                return defaultLbl;
             }
             return string.Empty;
         }
