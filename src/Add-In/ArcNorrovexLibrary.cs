@@ -189,7 +189,7 @@ namespace ValteZo
                     }
                     
                     var name = theLayer.Name;
-                    var connStr = ((Table)theLayer.GetTable()).GetDatastore().GetConnectionString().Split('=')[1];
+                    var connStr = theLayer.GetTable().GetDatastore().GetConnectionString().Split('=')[1];
                     
                     Regex re = new Regex(@"\.gpkg;", RegexOptions.IgnoreCase);
 
@@ -264,8 +264,7 @@ namespace ValteZo
         public static RowCursor SearchingATable(Table table, IReadOnlyList<long> objectIDs)
         {
             QueryFilter qf = new QueryFilter() { ObjectIDs = objectIDs };
-            RowCursor rc = table.Search(qf, true);
-            return rc;
+            return table.Search(qf, true);
         }
 
         public static async void importLayer(string uriLyr)
@@ -464,7 +463,7 @@ namespace ValteZo
             {
                 // Define a cim polygon symbol with white fill and no outline
                 CIMPolygonSymbol polySymbol = SymbolFactory.Instance.ConstructPolygonSymbol(ColorFactory.Instance.WhiteRGB, SimpleFillStyle.Solid);
-                (((CIMMultiLayerSymbol)polySymbol).SymbolLayers[0] as CIMSolidStroke).Color = ColorFactory.Instance.CreateRGBColor(0, 0, 0, 0);
+                (polySymbol.SymbolLayers[0] as CIMSolidStroke).Color = ColorFactory.Instance.CreateRGBColor(0, 0, 0, 0);
 
                 //Create a text symbol, call it "Arial", "Regular", color of black with a size of 10
                 CIMTextSymbol ts = SymbolFactory.Instance.ConstructTextSymbol(ColorFactory.Instance.BlackRGB, 10, "Arial", "Regular");
@@ -600,7 +599,7 @@ namespace ValteZo
                         LineSymbol = CreateLineSymbol().Result
                     };
 
-                    ((CIMMultiLayerSymbol)polySymbol).SymbolLayers[1] = hatch;
+                    polySymbol.SymbolLayers[1] = hatch;
 
                     if (fillStyle == Fill.DOUBLE_HATCHED)
                     {
@@ -612,8 +611,8 @@ namespace ValteZo
                             LineSymbol = CreateLineSymbol().Result
                         };
                         var hatches = new CIMSymbolLayer[] { hatch2 };
-                        var layers = ((CIMMultiLayerSymbol)polySymbol).SymbolLayers.Concat(hatches).ToArray();
-                        ((CIMMultiLayerSymbol)polySymbol).SymbolLayers = layers;
+                        var layers = polySymbol.SymbolLayers.Concat(hatches).ToArray();
+                        polySymbol.SymbolLayers = layers;
                     }
                 }
 
@@ -767,8 +766,8 @@ namespace ValteZo
                                                                     SimpleMarkerStyle.Triangle) as CIMVectorMarker;
             markerDefn.Rotation = 270d;
 
-            var outline = ((((markerDefn.MarkerGraphics[0].Symbol as CIMPolygonSymbol)
-                    .SymbolLayers[0] as CIMSolidStroke)));
+            var outline = (markerDefn.MarkerGraphics[0].Symbol as CIMPolygonSymbol)
+                    .SymbolLayers[0] as CIMSolidStroke;
             outline.Width = 0d;
             var markerPlacement = new CIMMarkerPlacementAtRatioPositions()
             {
@@ -923,12 +922,8 @@ namespace ValteZo
             return QueuedTask.Run(() => {
                 try
                 {
-                    var name = theLayer.Name;
-
-                    // Retrieve the property value and store it into a string
-                    string propValue = GetPropertyValue(((Table)theLayer.GetTable()).GetDatastore().GetConnector(), "Type").ToString();
-
-                    return propValue;
+                    // Retrieve the property value as a string
+                    return GetPropertyValue(theLayer.GetTable().GetDatastore().GetConnector(), "Type").ToString();
                 }
                 catch
                 {
@@ -953,8 +948,7 @@ namespace ValteZo
             {
                 try
                 {
-                    IReadOnlyList<Int64> selectedIds = selection.GetObjectIDs();
-                    return selectedIds;
+                    return selection.GetObjectIDs();
                 }
                 catch
                 {
